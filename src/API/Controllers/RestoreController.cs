@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Generic;
+
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+
+using API.Controllers;
+
+using log4net;
+
+using Dorrevio.Net.Utility;
+using Dorrevio.Net.ViewModels;
+using Dorrevio.Net.Managers.Restores;
+using Dorrevio.Net.Managers.Backups;
+using Dorrevio.Net.Managers.Configurations;
+using Dorrevio.Net.Models.Restores;
+using Dorrevio.Net.Models.Configurations;
+using Dorrevio.Net.Models.Backups;
+using Dorrevio.Net.Models.BackupsAndRestores;
+using Dorrevio.Net.Services.Attributes;
+using Dorrevio.Net.Services.Exceptions;
+using Dorrevio.Net.Services.Errors;
+using Dorrevio.Net.Services.Settings;
+using Dorrevio.Net.ViewModels.Restore;
+using Dorrevio.Net.ViewModels.Backups;
+using Dorrevio.Net.Templates.ViewModels;
+using Dorrevio.Net.Services.Command_Processor.CommandString;
+using Dorrevio.Net.ViewModels.Loki.BackupAndRestore;
+using Dorrevio.Net.ViewModels.Configurations;
+using Dorrevio.Net.ViewModels.Restores;
+using System.Net;
+using Dorrevio.Net.Models.ClientApi;
+using System.Security.Cryptography.X509Certificates;
+using System.Web;
+using Dorrevio.Net.ExternalAPIs;
+using Dorrevio.Net.ExternalAPIs.Restore;
+using Dorrevio.Net.ExternalAPIs.Backup;
+using Dorrevio.Net.Managers.Encryption;
+using Dorrevio.Net.Managers.Machines;
+using Dorrevio.Net.Models.Utility;
+using Dorrevio.Net.ViewModels.Loki;
+using Dorrevio.Net.Services.Services.Loki;
+using Dorrevio.Net.Managers.Authorization;
+using Dorrevio.Net.Services.AuthServices;
+using System.Reflection.Metadata;
+using Dorrevio.Net.Services.Drawer;
+
+using ObjectResult = api.Results.ObjectResult;
+
+namespace api.Controllers
+{
+   [Route("v1.0/restore")]
+   [ApiController]
+   public class RestoreController : DorrevioControllerBase
+   {
+      private readonly ILog _log;
+
+      private readonly RestoreManager _mgr;
+
+      public RestoreController()
+      {
+         _log = LogManager.GetLogger(typeof(RestoreController));
+         _mgr = new RestoreManager();
+      }
+
+      [RequiresValidLoginTicket(true)]
+      [HttpPut("files")]
+      public ActionResult CreateRestoreFile(RestoreFileViewModel rfvm)
+      {
+         using (new ScopeLog())
+         {
+            RestoreFile rf = (RestoreFile)rfvm;
+            int rfd = _mgr.CreateRestoreFile(rf);
+            return GetRestoreFiles(rfvm.ParentId);
+         }
+      }
+
+      [RequiresValidLoginTicket(true)]
+      [HttpGet("files/{restoreId}")]
+      public ActionResult GetRestoreFiles(int restoreId)
+      {
+         using (new ScopeLog())
+         {
+            List<RestoreFile> files = _mgr.GetRestoreFilesForRestore(restoreId, FileEnum.InclusionFile);
+            List<RestoreFile> exclusions = _mgr.GetRestoreFilesForRestore(restoreId, FileEnum.ExclusionFile);
+            List<RestoreFile> fiar = new List<RestoreFile>();
+            if (files != null) fiar.AddRange(files);
+            if (exclusions != null) fiar.AddRange(exclusions);
+            return new ObjectResult(fiar);
+         }
+      }
+
+      [RequiresValidLoginTicket(true)]
+      [HttpDelete("files/{restoreFileID}")]
+      public ActionResult DeleteRestoreFile(int restoreFileID)
+      {
+         int rowsAffected = _mgr.DeleteRestoreFile(restoreFileID);
+         return NoContent();
+      }
+
+      [RequiresValidLoginTicket(true)]
+      [HttpPut("report")]
+      public ActionResult AddRestoreReport(RestoreReportViewModel rsvm)
+      {
+         _mgr.CompleteRestore(rsvm.RestoreReportDetails, null);
+         return NoContent();
+      }
+
+      [RequiresValidLoginTicket(true)]
+      [HttpGet("report/{restoreId}")]
+      public ActionResult GetCompletedRestoreReport(int restoreId)
+      {
+         RestoreReport report = _mgr.GetCompletedRestoreReport(restoreId);
+         if (report != null)
+         {
+            return new ObjectResult((ShowRestoreReportViewModel)report);
+         }
+         else
+         {
+            return StatusCode((int)HttpStatusCode.Forbidden, APIErrors.FORBIDDEN);
+         }
+      }
+
+      [RequiresValidLoginTicket(true)]
+      [HttpGet("{restoreId}")]
+      public ActionResult GetRestore(int restoreID)
+      {
+         Restore restore = null;
+
+         bool isRemote = (_mgr.GetRestoreSourceDatacenter(restoreID) != DorrevioUtil.GetWhereAmI());
+         restore = _mgr.GetRestore(restoreID, isRemote);
+
+         return new ObjectResult((RestoreViewModel)restore); 
+      }
+
+      [RequiresValidLoginTicket(true)]
+      [HttpPost("action-requested")]
+      public ActionResult ActionRequested([FromForm] RestoreActionRequestViewModel viewModel)
+      {
+         if (!ModelState.IsValid)
+         {
+            return Return400WithValidationMessages();
+         }
+
+         RestoreAction action = (RestoreAction)Enum.Parse(typeof(RestoreAction), viewModel.Action);
+
+         switch (action)
+         {
+            case RestoreAction.Start:
+               try
+               {
+                  _mgr.StartRestore(viewModel.Id, viewModel.EncryptedPassword);
+               }
+               catch (DorrevioException ex)
+               {
+                  return Return400WithValidationMessages(ex.Message);
+               }
+
+               return NoContent();
+            case RestoreAction.Cancel:
+               _mgr.StopRestore(viewModel.Id);
+               return NoContent();
+         }
+
+         return StatusCode((int)HttpStatusCode.BadRequest, APIErrors.BAD_REQUEST);
+      }
+
+      [RequiresValidLoginTicket(true)]
+      [HttpPost("queued")]
+      public ActionResult Queued(RestoreViewModel viewModel)
+      {
+         _mgr.UpdateRestoreState(viewModel.RestoreId, RestoreState.Queued);
+         return NoContent();
+      }
+
+      [RequiresValidLoginTicket(true)]
+      [HttpPost("preparing")]
+      public ActionResult Preparing(RestoreViewModel viewModel)
+      {
+         _mgr.UpdateRestoreState(viewModel.RestoreId, RestoreState.Preparing);
+         return NoContent();
+      }
+
+      [RequiresValidLoginTicket(true)]
+      [HttpPost("inprogress")]
+      public ActionResult InProgress(RestoreViewModel viewModel)
+      {
+         _mgr.UpdateRestoreState(viewModel.RestoreId, RestoreState.InProgress);
+         return NoContent();
+      }
+   }
+}

@@ -1,0 +1,13 @@
+using API.Services.LoginTicket;
+
+using Microsoft.AspNetCore.Mvc;
+
+namespace Dorrevio.Net.Services.Attributes
+{
+    public enum APIScope
+    {
+        Internal,
+        External
+
+    };
+}
