@@ -13,13 +13,11 @@ using Dorrevio.Net.Models;
 using Dorrevio.Net.Models.Kronos;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Models.RSE;
-using Dorrevio.Net.Models.DorrevioSystem;
 using Dorrevio.Net.Models.Configuration;
 using Dorrevio.Net.Models.Security.Authentication;
 using Dorrevio.Net.Core.Security.LoginTicket;
 using Dorrevio.Net.ViewModels;
 using Dorrevio.Net.ViewModels.Authentication;
-using Dorrevio.Net.ViewModels.Backups;
 using Dorrevio.Net.ViewModels.RSE;
 using Dorrevio.Net.ViewModels.Config;
 using Dorrevio.Net.Managers.Agent;
@@ -34,6 +32,7 @@ using Dorrevio.Net.Services.Routing;
 using Dorrevio.Net.Models.Activity;
 using Dorrevio.Net.Managers.Activity;
 using ObjectResult = api.Results.ObjectResult;
+using AuthenticationManager = Dorrevio.Net.Managers.Authentication.AuthenticationManager;
 
 namespace api.Controllers
 {

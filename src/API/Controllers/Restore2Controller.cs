@@ -14,15 +14,11 @@ using Dorrevio.Net.Models.Restores;
 using Dorrevio.Net.Models.Backups;
 using Dorrevio.Net.Services.Attributes;
 using Dorrevio.Net.Managers.Restores;
-using Dorrevio.Net.ViewModels.Loki;
 using Dorrevio.Net.ViewModels.Restore;
 using Dorrevio.Net.ViewModels.BackupsAndRestores;
 using Dorrevio.Net.Managers.Backups;
 using Dorrevio.Net.Managers.Authorization;
-using Dorrevio.Net.Services.AuthServices;
 using Dorrevio.Net.Models.BackupsAndRestores;
-using Dorrevio.Net.Managers.Machines;
-using Dorrevio.Net.Models.Loki;
 
 using ObjectResult = api.Results.ObjectResult;
 

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using System;
 using Dorrevio.Net.Models;
 using Dorrevio.Net.Utility;
-using Dorrevio.Net.RSE.ViewModels.WHelloConnect;
 
 namespace API.Results
 {

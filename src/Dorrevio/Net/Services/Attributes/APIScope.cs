@@ -1,4 +1,3 @@
-using API.Services.LoginTicket;
 
 using Microsoft.AspNetCore.Mvc;
 
