@@ -65,7 +65,7 @@ namespace API.Tests
             var (_, key) = await _api.Register("10.0.0.5");
             Assert.Equal(HttpStatusCode.Forbidden, (await _api.Auth(key, password: "wrong")).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await _api.Auth("no-such-key")).StatusCode);
-            Assert.Equal(HttpStatusCode.Unauthorized, (await _api.Auth(key, user: "bob")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _api.Auth(key, user: "dave")).StatusCode);
 
             var notOwner = await _api.Auth(key, ipAddresses: "192.0.2.1");
             Assert.Equal(HttpStatusCode.Unauthorized, notOwner.StatusCode);

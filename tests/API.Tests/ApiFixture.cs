@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -86,9 +87,9 @@ namespace API.Tests
         }
 
         /// <summary>Plays the agent: answers the next command of that name with what answer makes of its data.</summary>
-        public Task<JObject> AnswerCommand(string agentKey, string command, string answer) => Task.Run(async () =>
+        public Task<JObject> AnswerCommand(string agentKey, string command, string answer) => Task.Factory.StartNew(() =>
         {
-            for (int i = 0; i < 50; i++, await Task.Delay(100))
+            for (int i = 0; i < 50; i++, Thread.Sleep(100))
             {
                 var posted = Sql<RSEResponseEvent>("SELECT * FROM RSEEvents WHERE AgentKey = @agentKey AND Event = @command ORDER BY id DESC",
                     new { agentKey, command });
@@ -97,7 +98,7 @@ namespace API.Tests
                 return JObject.Parse(posted.Data);
             }
             return null;
-        });
+        }, TaskCreationOptions.LongRunning);
     }
 
     [CollectionDefinition("api")]

@@ -41,8 +41,8 @@ namespace API.Tests
             Assert.Equal(HttpStatusCode.Forbidden, (await _api.Send(HttpMethod.Get, url, "alice-identity-token")).StatusCode);
             var cookie = new Dictionary<string, string> { ["Cookie"] = "CloudBackup=" + WebUtility.UrlEncode("RCBUAuthToken=" + ticket + "&Username=alice") };
             Assert.Equal(HttpStatusCode.Forbidden, (await _api.Send(HttpMethod.Get, url, headers: cookie)).StatusCode);
-            // bob is known to identity but not to the database.
-            Assert.Equal(HttpStatusCode.Unauthorized, (await _api.Send(HttpMethod.Get, url, "bob-identity-token")).StatusCode);
+            // dave is known to identity but not to the database.
+            Assert.Equal(HttpStatusCode.Unauthorized, (await _api.Send(HttpMethod.Get, url, "dave-identity-token")).StatusCode);
         }
 
         [Theory]
