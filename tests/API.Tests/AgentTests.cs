@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static API.Tests.ApiFixture;
 
 namespace API.Tests
 {
@@ -19,8 +20,6 @@ namespace API.Tests
 
         private async Task<JObject> Details(int id, string token) =>
             JObject.Parse(await (await _api.Send(HttpMethod.Get, $"v1.0/agent/{id}", token)).Content.ReadAsStringAsync());
-
-        private static async Task<string> Body(HttpResponseMessage response) => await response.Content.ReadAsStringAsync();
 
         [Fact]
         public async Task Register_StoresAgentWithServerAndVault_ThenLoginStartupShutdown()

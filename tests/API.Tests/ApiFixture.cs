@@ -46,6 +46,8 @@ namespace API.Tests
             _factory.Dispose();
         }
 
+        public static async Task<string> Body(HttpResponseMessage response) => await response.Content.ReadAsStringAsync();
+
         public Task<HttpResponseMessage> Send(HttpMethod method, string url, string token = null, object json = null,
             Dictionary<string, string> form = null, Dictionary<string, string> headers = null)
         {

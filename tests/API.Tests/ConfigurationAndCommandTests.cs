@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static API.Tests.ApiFixture;
 
 namespace API.Tests
 {
@@ -17,8 +18,6 @@ namespace API.Tests
         {
             _api = api;
         }
-
-        private static async Task<string> Body(HttpResponseMessage response) => await response.Content.ReadAsStringAsync();
 
         private static Dictionary<string, string> Form(params string[] pairs)
         {

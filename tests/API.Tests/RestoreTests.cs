@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static API.Tests.ApiFixture;
 
 namespace API.Tests
 {
@@ -17,8 +18,6 @@ namespace API.Tests
         {
             _api = api;
         }
-
-        private static async Task<string> Body(HttpResponseMessage response) => await response.Content.ReadAsStringAsync();
 
         private Task<HttpResponseMessage> Action(string token, int restoreId, string action) =>
             _api.Send(HttpMethod.Post, "v1.0/restore/action-requested", token, form: new Dictionary<string, string> { ["Id"] = restoreId.ToString(), ["Action"] = action });
