@@ -96,7 +96,7 @@ namespace Dorrevio.Net.Services.Attributes
             return false;
         }
         
-        private string GetLoginToken(HttpContext httpContext)
+        public static string GetLoginToken(HttpContext httpContext)
         {
          // The header wins. The cookie is read only when the header is missing or empty.
          string loginToken = (string)httpContext.Request.Headers[CustomCookies.AuthTokenHeader];

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.Services.Attributes;
-using Dorrevio.Net.ViewModels;
 
 namespace Dorrevio.Net.Core.Security.LoginTicket
 {
@@ -31,12 +30,8 @@ namespace Dorrevio.Net.Core.Security.LoginTicket
         /// <summary>The active ticket of the current request's token (header, else cookie), else null.</summary>
         public static LoginTicketData GetActiveLoginTicket()
         {
-            HttpRequest request = _httpContextAccessor.HttpContext?.Request;
-            if (request == null) return null;
-            string token = request.Headers[CustomCookies.AuthTokenHeader];
-            if (string.IsNullOrEmpty(token) && request.Cookies[CustomCookies.AuthCookie] != null)
-                token = UserCookie.FromString(request.Cookies[CustomCookies.AuthCookie]).RCBUAuthToken;
-            return GetActiveLoginTicket(token);
+            HttpContext httpContext = _httpContextAccessor.HttpContext;
+            return httpContext == null ? null : GetActiveLoginTicket(RequiresValidLoginTicketAttribute.GetLoginToken(httpContext));
         }
     }
 }
