@@ -101,6 +101,8 @@ namespace API.Tests
             System.IO.File.WriteAllText(System.IO.Path.Combine(_api.Folder, "cloudfiles", "DFW", vault, "chunk"), new string('x', 3000));
             Assert.Equal("3 KB", (string)(await Details(id, token))["VaultSize"]);
             Assert.Contains("Changing backup center not allowed.", await Body(await _api.Send(HttpMethod.Post, $"v1.0/agent/{id}", token, new { BackupDatacenter = "ORD" })));
+            // The same data center with data in the vault is no change: the other settings are saved.
+            Assert.False((bool)JObject.Parse(await Body(await _api.Send(HttpMethod.Post, $"v1.0/agent/{id}", token, new { BackupDatacenter = "DFW", UseServiceNet = false })))["UseServiceNet"]);
         }
 
         [Fact]
@@ -135,6 +137,7 @@ namespace API.Tests
 
             var (bobs, _) = await _api.Register("10.0.1.7", "bob");
             Assert.Equal(HttpStatusCode.Forbidden, (await _api.Send(HttpMethod.Put, "v1.0/agent/migratevault", token, new { SourceMachineAgentId = source, DestinationMachineAgentId = bobs })).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await _api.Send(HttpMethod.Put, "v1.0/agent/migratevault", token, new { SourceMachineAgentId = source, DestinationMachineAgentId = 999999 })).StatusCode);
 
             _api.Sql<int>("UPDATE MachineAgents SET IsEncrypted = 1 WHERE ID = @destination", new { destination });
             var encrypted = await _api.Send(HttpMethod.Put, "v1.0/agent/migratevault", token, new { SourceMachineAgentId = source, DestinationMachineAgentId = destination });

@@ -108,6 +108,8 @@ namespace API.Tests
             Assert.Equal("\"Verified\"", await Body(await _api.Send(HttpMethod.Post, "v1.0/agent/verifyvolumepassword", token, form: form)));
             string vault = _api.Sql<string>("SELECT VaultName FROM MachineAgents WHERE ID = @backupAgent", new { backupAgent });
             Assert.EndsWith(vault, (string)(await agent)["Uri"]);
+            var unknownAgent = Form("MachineAgentId", "999999", "EncryptedPasswordHex", "ab01");
+            Assert.Equal(HttpStatusCode.BadRequest, (await _api.Send(HttpMethod.Post, "v1.0/agent/verifyvolumepassword", token, form: unknownAgent)).StatusCode);
 
             await _api.Send(HttpMethod.Post, "v1.0/agent/shutdown", token);
             Assert.Contains("Agent is offline", await Body(await _api.Send(HttpMethod.Post, "v1.0/agent/verifyvolumepassword", token, form: form)));
@@ -119,6 +121,7 @@ namespace API.Tests
             var (id, key, token) = await _api.OnlineAgent();
             string requestId = JToken.Parse(await Body(await _api.Send(HttpMethod.Post, $"v1.0/agent/requestlog/{id}", token))).ToString();
             Assert.Equal(1, _api.Sql<int>("SELECT COUNT(*) FROM RSEEvents WHERE CommandId = @requestId AND Event = 'UploadLogs'", new { requestId }));
+            Assert.Equal(HttpStatusCode.BadRequest, (await _api.Send(HttpMethod.Post, "v1.0/agent/requestlog/999999", token)).StatusCode);
 
             Assert.Equal(HttpStatusCode.NoContent, (await _api.Send(HttpMethod.Post, "v1.0/agent/logupload/started", token, new { RequestId = requestId })).StatusCode);
             Assert.Equal("Started", _api.Sql<string>("SELECT State FROM LogUploads WHERE RequestId = @requestId", new { requestId }));

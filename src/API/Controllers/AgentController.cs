@@ -132,7 +132,7 @@ namespace api.Controllers
                         AgentFlavor = machineAgent.Flavor
                     };
 
-                    Validator.ValidateObject(authHeaderViewModel, new ValidationContext(authHeaderViewModel), validateAllProperties: true);
+                    TryValidateModel(authHeaderViewModel);
 
                     if (!this.ModelState.IsValid)
                     {
@@ -319,7 +319,7 @@ namespace api.Controllers
                 if (this.ModelState.IsValid)
                 {
                     MachineAgent machineAgent = _agentManager.GetMachineAgent(viewModel.MachineAgentId);
-                    var agentKey = machineAgent.AgentKey;
+                    var agentKey = machineAgent?.AgentKey;
                     if (viewModel.BackupId != 0)
                     {
                         var bManager = new BackupManager(_authorizationManager);
@@ -327,7 +327,7 @@ namespace api.Controllers
                     }
 
                     var cm = new ConfigurationManager(_authorizationManager);
-                    var cf = cm.GetConfigurationFile(agentKey);
+                    var cf = agentKey != null ? cm.GetConfigurationFile(agentKey) : null;
 
                     if (machineAgent != null)
                     {
@@ -584,12 +584,12 @@ namespace api.Controllers
                                         return Return400WithValidationMessages("Cannot change backup data center");
                                     }
                                 }
-                                else if (machineAgent.VaultSize != "0 KB")
+                                else if (!newStorageLocation.Equals(machineAgent.StorageLocation) && machineAgent.VaultSize != "0 KB")
                                 {
                                     return Return400WithValidationMessages("Changing backup center not allowed.");
                                 }
                             }
-                            catch (Exception)
+                            catch (Exception ex) when (ex is ArgumentException || ex is OverflowException)
                             {
                                 return Return400WithValidationMessages("Invalid Datacenter");
                             }
@@ -796,7 +796,7 @@ namespace api.Controllers
                 ActionResult result = null;
                 MachineAgent agent = _agentManager.GetMachineAgent(machineAgentId);
 
-                if (agent.IsDeleted)
+                if (agent == null || agent.IsDeleted)
                 {
                     result = Return400WithValidationMessages();
                 }
@@ -1015,7 +1015,7 @@ namespace api.Controllers
                     MachineAgent sourceMachineAgent = _agentManager.GetMachineAgent(mmavm.SourceMachineAgentId);
                     MachineAgent destinationMachineAgent = _agentManager.GetMachineAgent(mmavm.DestinationMachineAgentId);
 
-                    if (sourceMachineAgent.IsEncrypted || destinationMachineAgent.IsEncrypted)
+                    if (sourceMachineAgent?.IsEncrypted == true || destinationMachineAgent?.IsEncrypted == true)
                     {
                         return Return400WithValidationMessages(APIErrors.ENCRYPTED_AGENT);
                     }

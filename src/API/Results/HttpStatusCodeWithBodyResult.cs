@@ -50,7 +50,7 @@ namespace API.Results
                 {
                     Message = _errorMessage,
                 });
-                context.HttpContext.Response.WriteAsync(responseContent);
+                context.HttpContext.Response.WriteAsync(responseContent).GetAwaiter().GetResult();
             }
         }
     }
