@@ -258,16 +258,16 @@ namespace api.Controllers
             {
                 if (machineAgentId > 0)
                 {
-                    bool BUSY = false;
-                    var ActivityMngr = new ActivityManager();
-                    List<ActivityItem> data = ActivityMngr.GetSystemActivity(machineAgentId);
-                    string[] BusyStates = { "Queued", "InProgress", "Preparing", "StartRequested", "StartScheduled" };
-                    List<ActivityItem> dataItems = data.Where(item => BusyStates.Contains(item.CurrentState) && !item.IsActivityParentDeleted).ToList();
+                    bool busy = false;
+                    var activityManager = new ActivityManager();
+                    List<ActivityItem> data = activityManager.GetSystemActivity(machineAgentId);
+                    string[] busyStates = { "Queued", "InProgress", "Preparing", "StartRequested", "StartScheduled" };
+                    List<ActivityItem> dataItems = data.Where(item => busyStates.Contains(item.CurrentState) && !item.IsActivityParentDeleted).ToList();
                     if (dataItems.Count() > 0)
                     {
-                        BUSY = true;
+                        busy = true;
                     }
-                    return new ObjectResult(BUSY);
+                    return new ObjectResult(busy);
                 }
                 return Return400WithValidationMessages();
             }
@@ -557,8 +557,8 @@ namespace api.Controllers
                                 StorageLocation newStorageLocation = (StorageLocation)Enum.Parse(typeof(StorageLocation), agent.BackupDatacenter);
                                 if (!newStorageLocation.Equals(machineAgent.StorageLocation) && machineAgent.VaultSize == "0 KB")
                                 {
-                                    var tickets = LoginTicketManager.GetActiveLoginTicket();
-                                    var cloudUrls = tickets.CloudFilesStorageUrls;
+                                    var ticket = LoginTicketManager.GetActiveLoginTicket();
+                                    var cloudUrls = ticket.CloudFilesStorageUrls;
                                     bool isUrlFound = false;
                                     foreach (var url in cloudUrls)
                                     {
@@ -766,8 +766,8 @@ namespace api.Controllers
                     {
                         ConfigurationManager cm = new ConfigurationManager(_authorizationManager);
                         AgentLoggingLevel agentLoggingLevel = cm.GetLoggingLevel(machineAgent.AgentKey);
-                        AgentLoggingLevel.LoggingLevel logginLevel = agentLoggingLevel.TheLoggingLevel;
-                        return new ObjectResult(logginLevel.ToString());
+                        AgentLoggingLevel.LoggingLevel loggingLevel = agentLoggingLevel.TheLoggingLevel;
+                        return new ObjectResult(loggingLevel.ToString());
                     }
                     else
                     {
