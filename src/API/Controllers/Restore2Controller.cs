@@ -48,16 +48,16 @@ namespace api.Controllers
                return Return400WithValidationMessages(GetValidationMessages());
 
             BackupManager backupMgr = new BackupManager(_authorizationManager);
-            Backup bkfs = backupMgr.GetBackup(restore.BackupId, restore.BackupDatacenter);
-            if (bkfs == null)
+            Backup backup = backupMgr.GetBackup(restore.BackupId, restore.BackupDatacenter);
+            if (backup == null)
             {
                ValidationContext ctxt = new ValidationContext(restore);
                restore.Validate(ctxt);
                return Return400WithValidationMessages(GetValidationMessages());               
             }
 
-            restore.BackupMachineId = bkfs.SourceMachine.ID;
-            restore.BackupConfigurationId = bkfs.BackupConfigurationId;
+            restore.BackupMachineId = backup.SourceMachine.ID;
+            restore.BackupConfigurationId = backup.BackupConfigurationId;
 
             if (!ModelState.IsValid)
                return Return400WithValidationMessages(GetValidationMessages());
@@ -67,23 +67,23 @@ namespace api.Controllers
                restore.BackupDatacenter = DorrevioUtil.GetWhereAmI();
             }
  
-            Restore rs = _restoreManager.SetupRestore((Restore)restore, restore.BackupMachineId, restore.DestinationMachineId, bkfs.SourceMachine);
-            rs.BackupConfigurationName = bkfs.BackupConfigurationName;
+            Restore rs = _restoreManager.SetupRestore((Restore)restore, restore.BackupMachineId, restore.DestinationMachineId, backup.SourceMachine);
+            rs.BackupConfigurationName = backup.BackupConfigurationName;
 
             IEnumerable<BackupRestoreFile> inclusions = new List<BackupRestoreFile>();
-            IEnumerable<BackupRestoreFile> exculsions = new List<BackupRestoreFile>();
+            IEnumerable<BackupRestoreFile> exclusions = new List<BackupRestoreFile>();
             if (restore.Inclusions != null) inclusions = restore.Inclusions.Select(f => (BackupRestoreFile)f);
-            if (restore.Exclusions != null) exculsions = restore.Exclusions.Select(f => (BackupRestoreFile)f);
+            if (restore.Exclusions != null) exclusions = restore.Exclusions.Select(f => (BackupRestoreFile)f);
 
-            rs = _restoreManager.CreateRestore(rs, inclusions, exculsions, restore.BackupDatacenter);
+            rs = _restoreManager.CreateRestore(rs, inclusions, exclusions, restore.BackupDatacenter);
             if (rs == null)
             {
                return Return400WithValidationMessages(GetValidationMessages());
             }
 
-            rs.BackupConfigurationName = bkfs.BackupConfigurationName;
-            rs.SourceDatacenter = bkfs.SourceMachine.Datacenter;
-            rs.SourceMachine.MachineName = bkfs.SourceMachine.MachineName;
+            rs.BackupConfigurationName = backup.BackupConfigurationName;
+            rs.SourceDatacenter = backup.SourceMachine.Datacenter;
+            rs.SourceMachine.MachineName = backup.SourceMachine.MachineName;
             return new ObjectResult((Restore2ViewModel)rs);
 
          }

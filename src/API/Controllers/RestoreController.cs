@@ -49,7 +49,7 @@ namespace api.Controllers
          using (new ScopeLog())
          {
             RestoreFile rf = (RestoreFile)rfvm;
-            int rfd = _mgr.CreateRestoreFile(rf);
+            _mgr.CreateRestoreFile(rf);
             return GetRestoreFiles(rfvm.ParentId);
          }
       }
@@ -62,10 +62,10 @@ namespace api.Controllers
          {
             List<RestoreFile> files = _mgr.GetRestoreFilesForRestore(restoreId, FileEnum.InclusionFile);
             List<RestoreFile> exclusions = _mgr.GetRestoreFilesForRestore(restoreId, FileEnum.ExclusionFile);
-            List<RestoreFile> fiar = new List<RestoreFile>();
-            if (files != null) fiar.AddRange(files);
-            if (exclusions != null) fiar.AddRange(exclusions);
-            return new ObjectResult(fiar);
+            List<RestoreFile> restoreFiles = new List<RestoreFile>();
+            if (files != null) restoreFiles.AddRange(files);
+            if (exclusions != null) restoreFiles.AddRange(exclusions);
+            return new ObjectResult(restoreFiles);
          }
       }
 
@@ -73,7 +73,7 @@ namespace api.Controllers
       [HttpDelete("files/{restoreFileID}")]
       public ActionResult DeleteRestoreFile(int restoreFileID)
       {
-         int rowsAffected = _mgr.DeleteRestoreFile(restoreFileID);
+         _mgr.DeleteRestoreFile(restoreFileID);
          return NoContent();
       }
 
@@ -104,10 +104,8 @@ namespace api.Controllers
       [HttpGet("{restoreId}")]
       public ActionResult GetRestore(int restoreID)
       {
-         Restore restore = null;
-
          bool isRemote = (_mgr.GetRestoreSourceDatacenter(restoreID) != DorrevioUtil.GetWhereAmI());
-         restore = _mgr.GetRestore(restoreID, isRemote);
+         Restore restore = _mgr.GetRestore(restoreID, isRemote);
 
          return new ObjectResult((RestoreViewModel)restore); 
       }
