@@ -71,7 +71,7 @@ namespace Dorrevio.Net.Services.Attributes
                 // "PUBLIC" match alike.
                 APIScope allowedScope = (APIScope)Enum.Parse(typeof(APIScope), YamlConfManager.GetScalarValue("appSetting", "APIVisibility").ToUpperInvariant(), true);
                 // Only an exact match passes. Any other configured scope hides the endpoint.
-                success = scope.CompareTo(allowedScope) == 0 ? true : false;
+                success = scope.CompareTo(allowedScope) == 0;
             }
             catch (Exception ex)
             {
